@@ -150,7 +150,7 @@ namespace Taldatec
                     dataOffset = body;
                     // A data chunk stops the scan, so any chunks after it, including a late "fmt
                     // ", are never read.
-                    dataLength = Math.Min(size, d.Length - body); // ffmpeg writes 0xFFFFFFFF here
+                    dataLength = (int)Math.Min(BitConverter.ToUInt32(d, pos + 4), d.Length - body); // ffmpeg writes 0xFFFFFFFF here
                     break;
                 }
 
