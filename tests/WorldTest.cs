@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Example;
 using GameNetcodeStuff;
 using StandIn;
@@ -35,6 +37,9 @@ namespace Taldatec.Tests
         {
             foreach (GameObject g in Object.FindObjectsOfType<GameObject>(true)) Object.Destroy(g);
             Engine.Step(0f);
+            // The plugin's statics start afresh too, as in a new game.
+            typeof(TaldatecAssets).GetField("_searchedVanilla", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            TaldatecAssets.Crunches = new List<AudioClip>();
         }
 
         /// <summary>Starts the host with these lines already in the config file, then builds a round.</summary>
