@@ -34,7 +34,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; internal set; }
 
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -57,7 +56,7 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            IsServer = IsHost = true;
+            IsServer = true;
             return Begin(ServerClientId);
         }
 
