@@ -52,8 +52,7 @@ namespace Taldatec
         /// </summary>
         private static void Write(FastBufferWriter w, Op op, ulong enemyId, int playerIndex, ulong arg)
         {
-            byte o = (byte)op;
-            w.WriteValueSafe(o);
+            w.WriteValueSafe((byte)op);
             w.WriteValueSafe(enemyId);
             w.WriteValueSafe(playerIndex);
             w.WriteValueSafe(arg);
