@@ -235,15 +235,15 @@ namespace Taldatec
             if (st == Carrying)
             {
                 float elapsed = now - _serverCarryStart;
-                bool holder = _carryTargetServer == null
-                              || _carryTargetServer.isPlayerDead
-                              || !_carryTargetServer.isPlayerControlled;
+                bool victimGone = _carryTargetServer == null
+                                  || _carryTargetServer.isPlayerDead
+                                  || !_carryTargetServer.isPlayerControlled;
 
                 // Carry ends as a meal in two cases. One is when the victim is gone after the kill
                 // time of 5.7 s. The other is a hard timeout at CarryEnd + 2.5 = 9.7 s, in case
                 // the kill never lands. Both cases enter Fed instead of going straight back to
                 // hunting.
-                if ((holder && elapsed >= CarryKill) || elapsed >= CarryEnd + 2.5f)
+                if ((victimGone && elapsed >= CarryKill) || elapsed >= CarryEnd + 2.5f)
                 {
                     _carryTargetServer = null;
                     BackToRoaming(fed: true);
@@ -252,7 +252,7 @@ namespace Taldatec
 
                 // Losing the victim before CarryKill counts as an interrupted carry. Clients are
                 // told to cancel, and the creature roams without the satisfied period.
-                if (holder && elapsed < CarryKill)
+                if (victimGone && elapsed < CarryKill)
                 {
                     _carryTargetServer = null;
                     TaldatecNet.Broadcast(TaldatecNet.Op.CancelCarry, this, -1, 0);
@@ -492,7 +492,7 @@ namespace Taldatec
                 // creature, facing it. A victim freed after the kill is left as is.
                 if (!player.isPlayerDead && !_carryKilled)
                 {
-                    Vector3 at = transform.position + transform.forward * 1f * Scale;
+                    Vector3 at = transform.position + transform.forward * Scale;
                     player.transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y + 180f, 0f);
                     player.TeleportPlayer(at + Vector3.up * 0.1f);
                     player.ResetFallGravity();
@@ -511,7 +511,6 @@ namespace Taldatec
 
         void PoseCarriedPlayer()
         {
-            Component t = carriedPlayer;
             float elapsed = Time.time - _carryStart;
 
             float grab = Mathf.Clamp01(elapsed / CarryGrab);
@@ -534,8 +533,8 @@ namespace Taldatec
             // _victimEye back along dir, which is the player's local up while held sideways.
             Vector3 headTarget = _modelRoot.TransformPoint(Vector3.Lerp(CarryHeadStare, CarryHeadBite, bite)) - dir * _victimEye;
 
-            t.transform.position = Vector3.Lerp(_victimStartPos, headTarget, grab);
-            t.transform.rotation = Quaternion.Slerp(_victimStartRot, lookAt, grab);
+            carriedPlayer.transform.position = Vector3.Lerp(_victimStartPos, headTarget, grab);
+            carriedPlayer.transform.rotation = Quaternion.Slerp(_victimStartRot, lookAt, grab);
         }
 
         // ================================================================== animation
@@ -826,7 +825,7 @@ namespace Taldatec
             Set(_chest, bite * 0.55f);
             hipsOffset.y = -0.03f;
 
-            Vector3 head = carriedPlayer != null ? PlayerHead(carriedPlayer) : (_carryPoint.position);
+            Vector3 head = carriedPlayer != null ? PlayerHead(carriedPlayer) : _carryPoint.position;
             Vector2 headAngle = LookAngles(head, bite);
 
             if (elapsed < CarryScream)
@@ -1385,7 +1384,7 @@ namespace Taldatec
         internal static int PlayerIndex(PlayerControllerB p)
         {
             // -1 when there is no round or the player is not in the list.
-            return StartOfRound.Instance != null ? System.Array.IndexOf(StartOfRound.Instance.allPlayerScripts, p) : -1;
+            return StartOfRound.Instance != null ? Array.IndexOf(StartOfRound.Instance.allPlayerScripts, p) : -1;
         }
 
         internal static bool IsLocal(PlayerControllerB p)
